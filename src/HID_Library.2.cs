@@ -312,6 +312,7 @@ namespace HID_Library
             {
                 Module1.startupCount = 0;
                 Module1.startupDone = true;
+                HIDReceiver.FindReceivers(this);
             }
 
             // The current thread's priority is set on every call, not only on first startup.
