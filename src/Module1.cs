@@ -19,7 +19,7 @@ namespace HID_Library
         public static extern int SetThreadPriority(nuint thread, int priority);
 
         //opens a receiver's device node; returns a file descriptor, -1 on failure
-        [DllImport("libc", SetLastError = true)]
+        [DllImport("libc")]
         public static extern int open(string path, int flags);
     }
 }
