@@ -98,64 +98,64 @@ namespace HID_Library
 
         protected void raise_UserData(object value0, HIDUserDataEventArgs value1)
         {
-            userDataEventHandler stdResponseEvent = this.UserData;
-            if (stdResponseEvent != null)
+            userDataEventHandler userDataEvent = this.UserData;
+            if (userDataEvent != null)
             {
-                stdResponseEvent(value0, value1);
+                userDataEvent(value0, value1);
             }
         }
 
         protected void raise_PresentationData(object value0, HIDPresentationEventArgs value1)
         {
-            presentationEventHandler stdResponseEvent = this.PresentationData;
-            if (stdResponseEvent != null)
+            presentationEventHandler presentationEvent = this.PresentationData;
+            if (presentationEvent != null)
             {
-                stdResponseEvent(value0, value1);
+                presentationEvent(value0, value1);
             }
         }
 
         protected void raise_QuestionData(object value0, HIDQuestionsEventArgs value1)
         {
-            questionEventHandler stdResponseEvent = this.QuestionData;
-            if (stdResponseEvent != null)
+            questionEventHandler questionEvent = this.QuestionData;
+            if (questionEvent != null)
             {
-                stdResponseEvent(value0, value1);
+                questionEvent(value0, value1);
             }
         }
 
         protected void raise_MultiDigitData(object value0, HIDMultiDigitEventArgs value1)
         {
-            multiDigitEventHandler stdResponseEvent = this.MultiDigitData;
-            if (stdResponseEvent != null)
+            multiDigitEventHandler multiDigitEvent = this.MultiDigitData;
+            if (multiDigitEvent != null)
             {
-                stdResponseEvent(value0, value1);
+                multiDigitEvent(value0, value1);
             }
         }
 
         protected void raise_AlphaData(object value0, HIDAlphaDataEventArgs value1)
         {
-            alphaDataEventHandler stdResponseEvent = this.AlphaData;
-            if (stdResponseEvent != null)
+            alphaDataEventHandler alphaDataEvent = this.AlphaData;
+            if (alphaDataEvent != null)
             {
-                stdResponseEvent(value0, value1);
+                alphaDataEvent(value0, value1);
             }
         }
 
         protected void raise_SingleDigitTestData(object value0, HIDSingleDigitTestDataEventArgs value1)
         {
-            singleDigitTestDataEventHandler stdResponseEvent = this.SingleDigitTestData;
-            if (stdResponseEvent != null)
+            singleDigitTestDataEventHandler singleDigitTestDataEvent = this.SingleDigitTestData;
+            if (singleDigitTestDataEvent != null)
             {
-                stdResponseEvent(value0, value1);
+                singleDigitTestDataEvent(value0, value1);
             }
         }
 
         protected void raise_MultiDigitTestData(object value0, HIDMultiDigitTestDataEventArgs value1)
         {
-            multiDigitTestDataEventHandler stdResponseEvent = this.MultiDigitTestData;
-            if (stdResponseEvent != null)
+            multiDigitTestDataEventHandler multiDigitTestDataEvent = this.MultiDigitTestData;
+            if (multiDigitTestDataEvent != null)
             {
-                stdResponseEvent(value0, value1);
+                multiDigitTestDataEvent(value0, value1);
             }
         }
 
@@ -223,10 +223,10 @@ namespace HID_Library
 
         public virtual void OnDeviceUserData(object sender, HIDUserDataEventArgs e)
         {
-            userDataEventHandler hIDDeviceStdResponseEvent = this.UserData;
-            if (hIDDeviceStdResponseEvent != null)
+            userDataEventHandler hIDDeviceUserDataEvent = this.UserData;
+            if (hIDDeviceUserDataEvent != null)
             {
-                hIDDeviceStdResponseEvent(this, e);
+                hIDDeviceUserDataEvent(this, e);
             }
         }
 
@@ -235,60 +235,60 @@ namespace HID_Library
         /// </summary>
         public virtual void OnPresentation(HIDPresentationEventArgs e)
         {
-            presentationEventHandler hIDDeviceStdResponseEvent = this.PresentationData;
-            if (hIDDeviceStdResponseEvent != null)
+            presentationEventHandler hIDDevicePresentationEvent = this.PresentationData;
+            if (hIDDevicePresentationEvent != null)
             {
-                hIDDeviceStdResponseEvent(this, e);
+                hIDDevicePresentationEvent(this, e);
             }
         }
 
         //Question response handler
         public virtual void OnQuestion(object sender, HIDQuestionsEventArgs e)
         {
-            questionEventHandler hIDDeviceStdResponseEvent = this.QuestionData;
-            if (hIDDeviceStdResponseEvent != null)
+            questionEventHandler hIDDeviceQuestionEvent = this.QuestionData;
+            if (hIDDeviceQuestionEvent != null)
             {
-                hIDDeviceStdResponseEvent(this, e);
+                hIDDeviceQuestionEvent(this, e);
             }
         }
 
         //Multi-digit data response handler
         public virtual void MultiDigitResponseHandler(object sender, HIDMultiDigitEventArgs e)
         {
-            multiDigitEventHandler hIDDeviceStdResponseEvent = this.MultiDigitData;
-            if (hIDDeviceStdResponseEvent != null)
+            multiDigitEventHandler hIDDeviceMultiDigitEvent = this.MultiDigitData;
+            if (hIDDeviceMultiDigitEvent != null)
             {
-                hIDDeviceStdResponseEvent(this, e);
+                hIDDeviceMultiDigitEvent(this, e);
             }
         }
 
         // alpha and numeric data event handler
         public virtual void AlphaDataResponseHandler(object sender, HIDAlphaDataEventArgs e)
         {
-            alphaDataEventHandler hIDDeviceStdResponseEvent = this.AlphaData;
-            if (hIDDeviceStdResponseEvent != null)
+            alphaDataEventHandler hIDDeviceAlphaDataEvent = this.AlphaData;
+            if (hIDDeviceAlphaDataEvent != null)
             {
-                hIDDeviceStdResponseEvent(this, e);
+                hIDDeviceAlphaDataEvent(this, e);
             }
         }
 
         //single-digit test data event handler
         public virtual void OnSingleDigitTestData(object sender, HIDSingleDigitTestDataEventArgs e)
         {
-            singleDigitTestDataEventHandler hIDDeviceStdResponseEvent = this.SingleDigitTestData;
-            if (hIDDeviceStdResponseEvent != null)
+            singleDigitTestDataEventHandler hIDDeviceSingleDigitTestDataEvent = this.SingleDigitTestData;
+            if (hIDDeviceSingleDigitTestDataEvent != null)
             {
-                hIDDeviceStdResponseEvent(this, e);
+                hIDDeviceSingleDigitTestDataEvent(this, e);
             }
         }
 
         //Multidigit test data event handler
         public virtual void OnMultiDigitTestData(object sender, HIDMultiDigitTestDataEventArgs e)
         {
-            multiDigitTestDataEventHandler hIDDeviceStdResponseEvent = this.MultiDigitTestData;
-            if (hIDDeviceStdResponseEvent != null)
+            multiDigitTestDataEventHandler hIDDeviceMultiDigitTestDataEvent = this.MultiDigitTestData;
+            if (hIDDeviceMultiDigitTestDataEvent != null)
             {
-                hIDDeviceStdResponseEvent(this, e);
+                hIDDeviceMultiDigitTestDataEvent(this, e);
             }
         }
 
