@@ -412,8 +412,6 @@ namespace HID_Library
         //Gets the operating RF channel
         public string GetRFChannel(string SerialNumber)
         {
-            // This flag is always true. It only serves as the value compared against Legacy.
-            var flag2 = true;
             HIDReceiver receiver = FindHIDReceiver(SerialNumber);
             if (receiver == NullReceiver)
             {
@@ -421,7 +419,7 @@ namespace HID_Library
             }
             // Legacy receivers report no channel. Callers get an empty string, just as they would
             // for an unknown serial.
-            if (receiver.Legacy == flag2)
+            if (receiver.Legacy)
             {
                 return "";
             }
@@ -478,10 +476,9 @@ namespace HID_Library
             {
                 do
                 {
-                    object value0 = myEnumerator.Current;
                     // Each item is written with three leading spaces. A single newline follows,
                     // even when the list is empty.
-                    Console.Write("   {0}", value0);
+                    Console.Write("   {0}", myEnumerator.Current);
                 }
                 while (myEnumerator.MoveNext());
             }
