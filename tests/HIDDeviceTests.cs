@@ -78,8 +78,8 @@ public class HIDDeviceTests : IClassFixture<Receivers>
     public void AReceiveModeBelongsToItsReceiver()
     {
         d.SetReceiveMode("RX100", HIDDevice.recvKeyData | HIDDevice.recvUserData);
-        Assert.Equal(3, d.GetReceiveMode("RX100"));
-        Assert.Equal(0, d.GetReceiveMode("RX200"));
+        Assert.Equal(HIDDevice.recvKeyData | HIDDevice.recvUserData, d.GetReceiveMode("RX100"));
+        Assert.Equal(HIDDevice.recvDisabled, d.GetReceiveMode("RX200"));
     }
 
     [Fact]
