@@ -503,7 +503,7 @@ namespace HID_Library
             HIDReceiver receiver = FindHIDReceiver(SerialNumber);
             if (receiver == NullReceiver)
             {
-                return 0;
+                return recvDisabled;
             }
             // An unknown serial gives 0, the same as recvDisabled, so a caller cannot tell "not
             // found" apart from "disabled".
