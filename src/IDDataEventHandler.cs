@@ -1,4 +1,3 @@
-using System;
 using HID_Library;
 
 /// <summary>
